@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace WebProxy.Client
+{
+    /// <summary>
+    /// Owns the single core process; at most one runs at a time because Start always stops the
+    /// previous one first.
+    /// </summary>
+    public sealed class CoreHost : IDisposable
+    {
+        Process _p;
+
+        public string CorePath { get; set; }
+
+        public bool IsRunning => _p != null && !_p.HasExited;
+
+        public void Start()
+        {
+            Stop();
+            // The check runs after Stop, so a failed start leaves nothing running.
+            if (string.IsNullOrEmpty(CorePath) || !File.Exists(CorePath))
+                throw new FileNotFoundException("找不到 web-proxy-core.exe，请把它和界面放在同一目录。", CorePath);
+
+            var si = new ProcessStartInfo
+            {
+                FileName = CorePath,
+                Arguments = "-config \"" + ConfigStore.PathFile + "\"",
+                WorkingDirectory = Path.GetDirectoryName(CorePath) ?? ".",
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            };
+            _p = Process.Start(si);
+        }
+
+        public void Stop()
+        {
+            if (_p == null) return;
+            // Errors are swallowed because the process may already have exited or be exiting.
+            try
+            {
+                if (!_p.HasExited)
+                {
+                    // 先请求优雅退出，失败再强制结束
+                    try
+                    {
+                        var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(
+                            "http://127.0.0.1:18790/v1/quit");
+                        req.Method = "POST";
+                        // A short timeout keeps the UI from stalling when the core does not
+                        // answer; Kill follows either way.
+                        req.Timeout = 800;
+                        using (req.GetResponse()) { }
+                    }
+                    catch { }
+                    if (!_p.HasExited) _p.Kill();
+                }
+            }
+            catch { }
+            finally { try { _p.Dispose(); } catch { } _p = null; }
+        }
+
+        /// <summary>
+        /// Has the core render a QR image and waits at most 8 seconds; the path is returned whether
+        /// or not the file was written.
+        /// </summary>
+        public static string EncodeQr(string uri, string outPng)
+        {
+            var exe = FindCore();
+            if (exe == null) throw new FileNotFoundException("web-proxy-core.exe");
+            var arg = uri.Replace("\"", "");
+            // 结尾的反斜杠会转义右引号，需要成对写出
+            arg += new string('\\', arg.Length - arg.TrimEnd('\\').Length);
+            var si = new ProcessStartInfo
+            {
+                FileName = exe,
+                Arguments = "-qr-encode \"" + arg + "\" -qr-out \"" + outPng + "\"",
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            };
+            Process.Start(si).WaitForExit(8000);
+            return outPng;
+        }
+
+        /// <summary>
+        /// Looks next to the app first, then in the build output layout four folders up; returns
+        /// null if neither exists.
+        /// </summary>
+        public static string FindCore()
+        {
+            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            var p = Path.Combine(baseDir, "web-proxy-core.exe");
+            if (File.Exists(p)) return p;
+            p = Path.Combine(baseDir, "..", "..", "..", "..", "core", "dist", "web-proxy-core.exe");
+            if (File.Exists(p)) return Path.GetFullPath(p);
+            return null;
+        }
+
+        public void Dispose() => Stop();
+    }
+}
