@@ -42,7 +42,7 @@ namespace WebProxy.Client
             _suppress = false;
         }
 
-        static void SelectTag(ComboBox box, string tag)
+        internal static void SelectTag(ComboBox box, string tag)
         {
             foreach (ComboBoxItem it in box.Items)
             {
@@ -53,7 +53,7 @@ namespace WebProxy.Client
             if (box.Items.Count > 0) box.SelectedIndex = 0;
         }
 
-        static string TagOf(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
+        internal static string TagOf(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
 
         void RefreshList()
         {
@@ -206,13 +206,14 @@ namespace WebProxy.Client
                 WindowState = WindowState.Minimized;
                 System.Threading.Thread.Sleep(400);
                 var text = QrHelper.ScanScreen();
-                WindowState = WindowState.Normal;
+                // With minimize to tray on, the minimize hid the window, so it is shown again too.
+                Show(); WindowState = WindowState.Normal;
                 if (string.IsNullOrEmpty(text)) { MessageBox.Show("屏幕上没有识别到二维码"); return; }
                 ImportText(text);
             }
             catch (Exception ex)
             {
-                WindowState = WindowState.Normal;
+                Show(); WindowState = WindowState.Normal;
                 MessageBox.Show(ex.Message);
             }
         }
@@ -237,9 +238,8 @@ namespace WebProxy.Client
                         && Uri.TryCreate(_cfg.subscription_url, UriKind.Absolute, out var subUri)
                         && subUri.Scheme == Uri.UriSchemeHttps)
                     {
-                        // ASCII encoding turns non-ASCII characters in the username or password
-                        // into question marks.
-                        var basic = Convert.ToBase64String(Encoding.ASCII.GetBytes(cur.username + ":" + cur.password));
+                        // UTF-8 keeps non-ASCII characters in the username or password.
+                        var basic = Convert.ToBase64String(Encoding.UTF8.GetBytes(cur.username + ":" + cur.password));
                         http.DefaultRequestHeaders.Authorization =
                             new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", basic);
                     }
@@ -316,8 +316,9 @@ namespace WebProxy.Client
                 if (string.IsNullOrEmpty(s.id)) s.id = Guid.NewGuid().ToString("N");
                 _cfg.servers.Add(s);
             }
-            // The first imported server becomes active when none is set.
-            if (string.IsNullOrEmpty(_cfg.active_id)) _cfg.active_id = s.id;
+            // The first imported server becomes active when none is set; a merged one keeps the
+            // id of the entry it updated.
+            if (string.IsNullOrEmpty(_cfg.active_id)) _cfg.active_id = (existing ?? s).id;
         }
 
         // 日志
