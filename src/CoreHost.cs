@@ -11,6 +11,7 @@ namespace WebProxy.Client
     public sealed class CoreHost : IDisposable
     {
         Process _p;
+        int _port;
 
         public string CorePath { get; set; }
 
@@ -31,6 +32,8 @@ namespace WebProxy.Client
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
+            // The core listens on the control port it was started with, so Stop posts there.
+            _port = ConfigStore.Load().control_port;
             _p = Process.Start(si);
         }
 
@@ -46,7 +49,7 @@ namespace WebProxy.Client
                     try
                     {
                         var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(
-                            "http://127.0.0.1:18790/v1/quit");
+                            "http://127.0.0.1:" + _port + "/v1/quit");
                         req.Method = "POST";
                         // A short timeout keeps the UI from stalling when the core does not
                         // answer; Kill follows either way.
@@ -62,8 +65,8 @@ namespace WebProxy.Client
         }
 
         /// <summary>
-        /// Has the core render a QR image and waits at most 8 seconds; the path is returned whether
-        /// or not the file was written.
+        /// Has the core render a QR image and waits at most 8 seconds, then ends it; the path is
+        /// returned whether or not the file was written.
         /// </summary>
         public static string EncodeQr(string uri, string outPng)
         {
@@ -79,7 +82,8 @@ namespace WebProxy.Client
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            Process.Start(si).WaitForExit(8000);
+            using (var p = Process.Start(si))
+                if (!p.WaitForExit(8000)) p.Kill();
             return outPng;
         }
 
