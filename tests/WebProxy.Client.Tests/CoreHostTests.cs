@@ -44,7 +44,6 @@ namespace WebProxy.Client.Tests
             var s = new ServerItem { name = "节点", host = "h.example", port = 8443 };
             cfg.servers.Add(s);
             cfg.active_id = s.id;
-            cfg.control_port = 18795;
             ConfigStore.Save(cfg);
             using (var core = new CoreHost { CorePath = CoreHost.FindCore() })
             {
