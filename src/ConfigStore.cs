@@ -45,7 +45,7 @@ namespace WebProxy.Client
         /// </summary>
         public static string Dir => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WebProxy");
-        public static string PathFile => Path.Combine(Dir, "config.json");
+        public static string ConfigFile => Path.Combine(Dir, "config.json");
         public static string LogFile => Path.Combine(Dir, "core.log");
         public static string StatsFile => Path.Combine(Dir, "stats.json");
 
@@ -56,13 +56,13 @@ namespace WebProxy.Client
         public static AppConfig Load()
         {
             Directory.CreateDirectory(Dir);
-            if (!File.Exists(PathFile))
+            if (!File.Exists(ConfigFile))
             {
                 var cfg = new AppConfig();
                 Save(cfg);
                 return cfg;
             }
-            var json = File.ReadAllText(PathFile);
+            var json = File.ReadAllText(ConfigFile);
             var ser = new JavaScriptSerializer();
             // A null result from the serializer falls back to defaults rather than failing.
             var cfg2 = ser.Deserialize<AppConfig>(json) ?? new AppConfig();
@@ -84,7 +84,7 @@ namespace WebProxy.Client
         {
             Directory.CreateDirectory(Dir);
             var ser = new JavaScriptSerializer();
-            File.WriteAllText(PathFile, ser.Serialize(cfg));
+            File.WriteAllText(ConfigFile, ser.Serialize(cfg));
         }
     }
 }

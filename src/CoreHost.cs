@@ -27,7 +27,7 @@ namespace WebProxy.Client
             var si = new ProcessStartInfo
             {
                 FileName = CorePath,
-                Arguments = "-config \"" + ConfigStore.PathFile + "\"",
+                Arguments = "-config \"" + ConfigStore.ConfigFile + "\"",
                 WorkingDirectory = Path.GetDirectoryName(CorePath) ?? ".",
                 UseShellExecute = false,
                 CreateNoWindow = true,

@@ -30,7 +30,7 @@ namespace WebProxy.Client.Tests
         public void FirstLoadWritesDefaults()
         {
             var cfg = ConfigStore.Load();
-            Assert.True(File.Exists(ConfigStore.PathFile));
+            Assert.True(File.Exists(ConfigStore.ConfigFile));
             Assert.Equal(1080, cfg.socks_port);
             Assert.Equal("blacklist", cfg.route_mode);
             Assert.Empty(cfg.servers);
@@ -40,7 +40,7 @@ namespace WebProxy.Client.Tests
         public void LoadRepairsPortsAndMissingServers()
         {
             Directory.CreateDirectory(ConfigStore.Dir);
-            File.WriteAllText(ConfigStore.PathFile, "{\"socks_port\":0,\"http_port\":-1,\"servers\":null}");
+            File.WriteAllText(ConfigStore.ConfigFile, "{\"socks_port\":0,\"http_port\":-1,\"servers\":null}");
             var cfg = ConfigStore.Load();
             Assert.Equal(1080, cfg.socks_port);
             Assert.Equal(1081, cfg.http_port);
