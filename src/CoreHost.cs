@@ -10,12 +10,12 @@ namespace WebProxy.Client
     /// </summary>
     public sealed class CoreHost : IDisposable
     {
-        Process _p;
-        int _port;
+        Process _process;
+        int _controlPort;
 
         public string CorePath { get; set; }
 
-        public bool IsRunning => _p != null && !_p.HasExited;
+        public bool IsRunning => _process != null && !_process.HasExited;
 
         public void Start()
         {
@@ -33,23 +33,23 @@ namespace WebProxy.Client
                 CreateNoWindow = true,
             };
             // The core listens on the control port it was started with, so Stop posts there.
-            _port = ConfigStore.Load().control_port;
-            _p = Process.Start(si);
+            _controlPort = ConfigStore.Load().control_port;
+            _process = Process.Start(si);
         }
 
         public void Stop()
         {
-            if (_p == null) return;
+            if (_process == null) return;
             // Errors are swallowed because the process may already have exited or be exiting.
             try
             {
-                if (!_p.HasExited)
+                if (!_process.HasExited)
                 {
                     // 先请求优雅退出，失败再强制结束
                     try
                     {
-                        var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(
-                            "http://127.0.0.1:" + _port + "/v1/quit");
+                        var req = System.Net.WebRequest.Create(
+                            "http://127.0.0.1:" + _controlPort + "/v1/quit");
                         req.Method = "POST";
                         // A short timeout keeps the UI from stalling when the core does not
                         // answer; Kill follows either way.
@@ -57,11 +57,11 @@ namespace WebProxy.Client
                         using (req.GetResponse()) { }
                     }
                     catch { }
-                    if (!_p.HasExited) _p.Kill();
+                    if (!_process.HasExited) _process.Kill();
                 }
             }
             catch { }
-            finally { try { _p.Dispose(); } catch { } _p = null; }
+            finally { try { _process.Dispose(); } catch { } _process = null; }
         }
 
         /// <summary>
