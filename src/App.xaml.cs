@@ -1,4 +1,6 @@
-using System; using System.Windows; using System.Windows.Media; using System.Windows.Media.Imaging;
+using System;
+using System.Windows;
+
 namespace WebProxy.Client
 {
     public partial class App : Application

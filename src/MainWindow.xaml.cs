@@ -191,8 +191,7 @@ namespace WebProxy.Client
         {
             try
             {
-                var t = Clipboard.GetText();
-                ImportText(t);
+                ImportText(Clipboard.GetText());
             }
             catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
